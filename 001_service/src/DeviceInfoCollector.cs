@@ -75,5 +75,5 @@ public sealed class DeviceInfoCollector {
             foreach (var field in customer) data[field.Key] = field.Value;
         return data;
     }
-    public async Task<(string LocalIp, string PublicIp)> NetworkAsync(CancellationToken token) => (LocalIp(), await PublicIpAsync(token));
+    public async Task<(string localIp, string publicIp)> NetworkAsync(CancellationToken token) => (LocalIp(), await PublicIpAsync(token));
 }

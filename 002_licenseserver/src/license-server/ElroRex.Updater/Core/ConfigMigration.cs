@@ -1,0 +1,5 @@
+namespace ElroRex.Updater;
+
+public sealed class ConfigMigration
+{
+}
