@@ -110,6 +110,7 @@ public sealed class ServiceTests(Wall wall)
     public async Task NotificationIsShownByTheTrayAndItsResultReported()
     {
         var id = await wall.Queue("show_notification", new { title = "Backup", message = "Backup finished" });
+        Assert.Equal(HttpStatusCode.Forbidden, (await wall.Local.SendAsync(new(HttpMethod.Get, "desktop-command") { Headers = { { "Origin", "https://example.com" } } })).StatusCode);
         JsonNode? command = null;
         await Wall.Until(async () => (command = (await wall.Local.GetFromJsonAsync<JsonNode>("desktop-command"))!["command"]) is not null);
         Assert.Equal("show_notification", (string?)command!["Type"]);

@@ -510,6 +510,12 @@ public sealed class WallWorker : BackgroundService
         ctx.Response.ContentType = "application/json";
         ctx.Response.Headers["Cache-Control"] = "no-store";
         var path = ctx.Request.Url?.AbsolutePath;
+        if ((path == "/desktop-command" || path == "/activity") && (ctx.Request.Headers["Origin"] != null || ctx.Request.Headers["Sec-Fetch-Site"] != null))
+        {
+            ctx.Response.StatusCode = 403;
+            await WriteJson(ctx, new { ok = false, error = "Browser requests are not accepted" });
+            return;
+        }
         if (path == "/desktop-command" && ctx.Request.HttpMethod == "GET")
         {
             if (_desktopQueue.TryDequeue(out var command)) await WriteJson(ctx, new { ok = true, command });
