@@ -16,4 +16,4 @@ dotnet stubs/SecureWallApi/bin/Debug/net10.0/SecureWallApi.dll --Port="$port" --
 api=$!
 trap 'kill $api 2>/dev/null' EXIT
 until [ -s "$pem" ] && curl -s --cacert "$pem" -o /dev/null "https://127.0.0.1:$port/admin/devices"; do sleep 0.3; done
-SSL_CERT_FILE=$pem dotnet 001_service/bin/Debug/net10.0/ElroRex.Service.dll --Wall:ApiUrl="https://127.0.0.1:$port/api"
+SSL_CERT_FILE=$pem dotnet src/ElroRex.Service/bin/Debug/net10.0/ElroRex.Service.dll --Wall:ApiUrl="https://127.0.0.1:$port/api"

@@ -71,7 +71,7 @@ public sealed class Wall : IAsyncLifetime
     }
 
     public Process StartService(int localPort, StringBuilder output, string? apiUrl = null)
-        => Start(Dll("001_service", "ElroRex.Service"), output, $"--Wall:ApiUrl={apiUrl ?? $"https://127.0.0.1:{_apiPort}/api"}", $"--Wall:LocalPort={localPort}");
+        => Start(Dll("src/ElroRex.Service", "ElroRex.Service"), output, $"--Wall:ApiUrl={apiUrl ?? $"https://127.0.0.1:{_apiPort}/api"}", $"--Wall:LocalPort={localPort}");
 
     // Starts the service, waits until it stops by itself, and returns what it printed.
     public string RunUntilExit(string? apiUrl = null)

@@ -5,7 +5,7 @@ using ElroRex.Updater;
 
 if (args.Length != 2)
 {
-    Console.Error.WriteLine("usage: dotnet run --project 002_licenseserver/example -- <manifest.json> <release.json>");
+    Console.Error.WriteLine("usage: dotnet run --project src/ElroRex.Updater.Example -- <manifest.json> <release.json>");
     return 2;
 }
 var manifest = JsonSerializer.Deserialize<UpdateManifest>(File.ReadAllText(args[0]))!;
