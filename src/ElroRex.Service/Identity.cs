@@ -23,11 +23,11 @@ public sealed class DeviceIdentityStore {
         if (!File.Exists(customer)) {
             throw new InvalidDataException("ElroRex registration information is missing. Run the installer before creating a device identity.");
         }
-        var identity2 = new DeviceIdentity(Guid.NewGuid().ToString(), Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(identity2);
+        var newIdentity = new DeviceIdentity(Guid.NewGuid().ToString(), Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(newIdentity);
         File.WriteAllBytes(path, ProtectedData.Protect(bytes, null, DataProtectionScope.LocalMachine));
         try { File.SetAttributes(path, FileAttributes.Hidden | FileAttributes.System); } catch { }
-        return identity2;
+        return newIdentity;
     }
     public static string Signature(DeviceIdentity identity, long timestamp) {
         using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(identity.Secret));

@@ -205,9 +205,9 @@ public sealed class WallWorker : BackgroundService
         };
         using var heartbeatTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         heartbeatTimeout.CancelAfter(TimeSpan.FromSeconds(15));
-        using var req = SignedRequest("heartbeat.php", payload);
-        using var r = await http.SendAsync(req, heartbeatTimeout.Token);
-        var data = await ReadJsonResponse(r, "Heartbeat", heartbeatTimeout.Token);
+        using var request = SignedRequest("heartbeat.php", payload);
+        using var response = await http.SendAsync(request, heartbeatTimeout.Token);
+        var data = await ReadJsonResponse(response, "Heartbeat", heartbeatTimeout.Token);
         _status = data.GetProperty("status").GetString() ?? _status;
         if (data.TryGetProperty("server_time", out var serverTime)
             && DateTimeOffset.TryParse(serverTime.GetString(), out var serverInstant))
@@ -692,12 +692,12 @@ public sealed class WallWorker : BackgroundService
     private void EnforceApplicationAccess()
     {
         if (!AccessRestricted()) return;
-        foreach (var process in new[] { "Zennetia", "ZennetiaPro" })
+        foreach (var name in new[] { "Zennetia", "ZennetiaPro" })
         {
-            foreach (var item in Process.GetProcessesByName(process))
+            foreach (var process in Process.GetProcessesByName(name))
             {
-                try { item.Kill(); }
-                catch (Exception ex) { logger.LogWarning(ex, "Could not stop restricted Zennetia process {ProcessId}", item.Id); }
+                try { process.Kill(); }
+                catch (Exception ex) { logger.LogWarning(ex, "Could not stop restricted Zennetia process {ProcessId}", process.Id); }
             }
         }
     }
